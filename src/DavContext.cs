@@ -160,7 +160,7 @@ namespace ROAM_WebDAV_Outlook
         public override IHierarchyItem GetHierarchyItem(string path)
         {
             // Client has connected to engine's port - time to start processing the request
-            return PublicDavMethod(() =>
+            return PublicDavMethod<IHierarchyItem>(() =>
             {
                 ValidateRequestUser();
 
@@ -453,13 +453,14 @@ namespace ROAM_WebDAV_Outlook
         }
 
         /// <summary>
-        /// Works on any T; for a non-COM object, Marshal.ReleaseComObject throws ArgumentException.
+        /// Works on any T; only what Marshal.IsComObject reports as a COM object is released, since
+        /// Marshal.ReleaseComObject throws ArgumentException for anything else.
         /// The caller's reference is always reset to default.
         /// </summary>
         internal static void ReleaseComObject<T>(ref T item)
         {
             object sendtoCom = item;
-            if (sendtoCom != null)
+            if (sendtoCom != null && Marshal.IsComObject(sendtoCom))
             {
                 Marshal.ReleaseComObject(sendtoCom);
                 // This only clears the local copy; the item = default line below is what clears

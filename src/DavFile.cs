@@ -148,7 +148,8 @@ namespace ROAM_WebDAV_Outlook
                 }
             }
             catch (System.Net.HttpListenerException ex) { ex.ToString(); }
-            finally { if(istream != null) { Marshal.ReleaseComObject(istream); } }
+            // Released like every other provider object: only a COM stream is released.
+            finally { DavContext.ReleaseComObject(ref istream); }
         }
 
         public void Read(Stream output, long startIndex, long count)

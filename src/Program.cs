@@ -265,8 +265,16 @@ namespace ROAM_WebDAV_Outlook
 
             listener.IgnoreWriteExceptions = true;
             // Start throws HttpListenerException when the prefix is taken, which
-            // GetConfiguredListener catches to try the next port.
-            listener.Start();
+            // GetConfiguredListener catches to try the next port. Mono throws SocketException
+            // for a port held by another process; it is reported the same way.
+            try
+            {
+                listener.Start();
+            }
+            catch (System.Net.Sockets.SocketException e)
+            {
+                throw new HttpListenerException(e.ErrorCode, e.Message);
+            }
             Console.WriteLine("Listening on " + uriPrefix);
             return listener;
         }
