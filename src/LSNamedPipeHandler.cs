@@ -26,14 +26,14 @@ namespace ROAM_WebDAV_Outlook
 
         private void Serve()
         {
-            while (true)
+            using (var pipe = new NamedPipeServerStream(pipeName, PipeDirection.In))
             {
-                byte[] buffer = new byte[BufferSize];
-                try
+                while (true)
                 {
-                    using (var pipe = new NamedPipeServerStream(pipeName, PipeDirection.In))
+                    byte[] buffer = new byte[BufferSize];
+                    pipe.WaitForConnection();
+                    try
                     {
-                        pipe.WaitForConnection();
                         int total = 0;
                         int count;
                         while (total < buffer.Length && (count = pipe.Read(buffer, total, buffer.Length - total)) > 0)
@@ -41,12 +41,13 @@ namespace ROAM_WebDAV_Outlook
                             total += count;
                         }
                     }
+                    catch (IOException)
+                    {
+                        // the client went away; what arrived is still handed on
+                    }
+                    pipe.Disconnect();
+                    handler(buffer);
                 }
-                catch (IOException)
-                {
-                    // the client went away; what arrived is still handed on
-                }
-                handler(buffer);
             }
         }
     }
