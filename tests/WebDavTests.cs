@@ -9,6 +9,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -132,6 +133,18 @@ namespace ROAM_WebDAV_Outlook.Tests
         {
             Server.Put("list/b.txt", "b");
             Directory.CreateDirectory(Server.OnDisk("list/a b"));
+            ListChildren();
+            // Finalizing the wrappers releases their provider items, which are not COM objects
+            // here, and brings the counts that Program.ThreadProc waits on back to 0.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            object folderItemCount = Static("FolderItemCount");
+            Assert.Equal(0, folderItemCount.GetType().GetMethod("Get").Invoke(folderItemCount, null));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void ListChildren()
+        {
             using (var request = new Request("PROPFIND", "/list/", "Depth: 1"))
             {
                 var children = ((IFolder)request.Item("/list/")).GetChildren(new List<PropertyName>()).ToList();
@@ -140,9 +153,6 @@ namespace ROAM_WebDAV_Outlook.Tests
                 string created = children[0].GetProperties(new List<PropertyName>(), true).First().Value;
                 Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\dZ$", created);
             }
-            // Finalizing the wrappers releases their provider items, which are not COM objects here.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
         }
 
         [Fact]
