@@ -93,7 +93,7 @@ namespace ROAM_WebDAV_Outlook.Tests
 
         public Request(string method, string url, params string[] headers)
         {
-            reply = Task.Run(() => Send(method, url, headers));
+            reply = Task.Run(() => Send(Server.Port, method, url, headers));
             HttpListenerContext listenerContext = Server.Listener.GetContext();
             MacOsXPreprocessor.Process(listenerContext.Request);
             listenerContext.Response.SendChunked = false;
@@ -122,12 +122,12 @@ namespace ROAM_WebDAV_Outlook.Tests
             Answer();
         }
 
-        private static string Send(string method, string url, string[] headers)
+        public static string Send(int port, string method, string url, params string[] headers)
         {
-            using (var client = new TcpClient("127.0.0.1", Server.Port))
+            using (var client = new TcpClient("127.0.0.1", port))
             {
                 NetworkStream stream = client.GetStream();
-                string text = method + " " + url + " HTTP/1.1\r\nHost: localhost:" + Server.Port + "\r\nContent-Length: 0\r\nConnection: close\r\n"
+                string text = method + " " + url + " HTTP/1.1\r\nHost: localhost:" + port + "\r\nContent-Length: 0\r\nConnection: close\r\n"
                     + string.Concat(headers.Select(h => h + "\r\n")) + "\r\n";
                 byte[] bytes = Encoding.ASCII.GetBytes(text);
                 stream.Write(bytes, 0, bytes.Length);

@@ -478,5 +478,39 @@ namespace ROAM_WebDAV_Outlook.Tests
                 listening.SetValue(null, false);
             }
         }
+
+        [Fact]
+        public void ServiceListensOnAnotherPortWhenTheKeptOneIsTakenAnswersAndStops()
+        {
+            var taken = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            taken.Start();
+            int takenPort = ((System.Net.IPEndPoint)taken.LocalEndpoint).Port;
+            string portFile = Path.Combine(Server.Root + ".state", "port");
+            File.WriteAllText(portFile, takenPort.ToString());
+            Server.Call("InitLogging");
+            var service = new Service();
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            try
+            {
+                typeof(Service).GetMethod("OnStart", flags).Invoke(service, new object[] { new string[0] });
+                // ThreadProc keeps the port it listens on through setListeningPort.
+                for (int wait = 0; wait < 100 && File.ReadAllText(portFile) != Static("listeningPort").ToString(); wait++)
+                {
+                    Thread.Sleep(50);
+                }
+                int port = (int)Static("listeningPort");
+                Assert.NotEqual(0, port);
+                Assert.NotEqual(takenPort, port);
+                Assert.Equal(port.ToString(), File.ReadAllText(portFile));
+                string answer = Request.Send(port, "GET", "/");
+                Assert.StartsWith("HTTP/1.1 500", answer);
+                Assert.Contains("The license is not valid.", answer);
+            }
+            finally
+            {
+                typeof(Service).GetMethod("OnStop", flags).Invoke(service, null);
+                taken.Stop();
+            }
+        }
     }
 }
