@@ -29,6 +29,11 @@ namespace ROAM_WebDAV_Outlook
         static Dictionary<string, List<LockInfo>> fileLocks = new Dictionary<string, List<LockInfo>>();
 
         /// <summary>
+        /// When each lock with a timeout expires, by its token; a lock with no timeout has no entry.
+        /// </summary>
+        static Dictionary<string, DateTime> lockExpirations = new Dictionary<string, DateTime>();
+
+        /// <summary>
         /// The url for this file, lower case for better comparison
         /// </summary>
         string itemUrlLower; // lower case for better comparison
@@ -74,12 +79,21 @@ namespace ROAM_WebDAV_Outlook
         /// <summary>
         /// The stored list is returned when the key exists, so removing through it changes the
         /// shared state. A missing key gives a new list that is not stored, so anything added to it
-        /// is lost.
+        /// is lost. Locks past their timeout are first released as Unlock releases them.
         /// </summary>
         private List<LockInfo> GetSafeLocksForItem()
         {
             lock (fileLocks) 
             {
+                if (fileLocks.ContainsKey(itemUrlLower))
+                {
+                    foreach (var expired in fileLocks[itemUrlLower].Where(l => lockExpirations.ContainsKey(l.Token) && lockExpirations[l.Token] < DateTime.UtcNow).ToList())
+                    {
+                        // The expiry goes first, so the lookup inside Unlock does not release it again.
+                        lockExpirations.Remove(expired.Token);
+                        Unlock(expired.Token);
+                    }
+                }
                 if (fileLocks.ContainsKey(itemUrlLower))
                 {
                     return fileLocks[itemUrlLower];
@@ -117,12 +131,14 @@ namespace ROAM_WebDAV_Outlook
         private void readInternal(Stream output, long startIndex, long count)
         {
             System.Runtime.InteropServices.ComTypes.IStream istream = null;
+            // The stream writes the number of bytes each Read gave into this int.
+            System.IntPtr readCount = Marshal.AllocHGlobal(sizeof(int));
             try
             {
                 istream = davcontext.ComCall(() => { return fileItem.getContent(); }) as System.Runtime.InteropServices.ComTypes.IStream;
                 if (istream == null) { return; }
-                // The stream is positioned once at startIndex, and the loop then reads count bytes
-                // forward from there.
+                // The stream is positioned once at startIndex, and the loop then reads up to count
+                // bytes forward from there, ending early at the end of the stream.
                 istream.Seek(startIndex, (int)System.IO.SeekOrigin.Begin, new System.IntPtr(0));
 
                 // chunks of 10 MB
@@ -137,19 +153,19 @@ namespace ROAM_WebDAV_Outlook
                         // overflow.
                         int to_read = (remaining > chunk_size) ? chunk_size : ((int)remaining);
 
-                        System.IntPtr readCount = new System.IntPtr(0);
                         byte[] buff = new byte[to_read];
                         istream.Read(buff, to_read, readCount);
-                        int actualRead = readCount.ToInt32();
+                        int actualRead = Marshal.ReadInt32(readCount);
+                        if (actualRead == 0) { break; }
 
-                        output.Write(buff, 0, to_read);
-                        remaining -= to_read;
+                        output.Write(buff, 0, actualRead);
+                        remaining -= actualRead;
                     }
                 }
             }
             catch (System.Net.HttpListenerException ex) { ex.ToString(); }
             // Released like every other provider object: only a COM stream is released.
-            finally { DavContext.ReleaseComObject(ref istream); }
+            finally { DavContext.ReleaseComObject(ref istream); Marshal.FreeHGlobal(readCount); }
         }
 
         public void Read(Stream output, long startIndex, long count)
@@ -269,7 +285,7 @@ namespace ROAM_WebDAV_Outlook
                         outStream.Flush();
                     }
                 }
-                catch (System.Net.HttpListenerException ex) { ex.ToString(); return true; }
+                catch (System.Net.HttpListenerException ex) { ex.ToString(); return false; }
             }
 
             return true;
@@ -463,8 +479,7 @@ namespace ROAM_WebDAV_Outlook
                     davcontext.ComCall(() => {
                         try
                         {
-                            // A same-folder move is a rename only. No lock or token list is
-                            // rekeyed here.
+                            // A same-folder move is a rename; the locks follow it below.
                             fileItem.setName(destName);
                         } catch(FileNotFoundException)
                         {
@@ -474,6 +489,7 @@ namespace ROAM_WebDAV_Outlook
                         }
                         
                     });
+                    MoveLocksToNewPath();
 
                     return;
                 }
@@ -485,9 +501,8 @@ namespace ROAM_WebDAV_Outlook
                 }
 
 
-                // The key is refreshed so later lock lookups from this instance use the new path.
-                // Entries already stored under the old key stay there.
-                davcontext.ComCall(() => { fileItem.moveToFolder(davDestFolder.FolderItem); itemUrlLower = fileItem.getPath().ToLower(); }); // ROAM doesn't care about PROPFIND response after moving the file.
+                // The locks move to the new path, where later lock lookups and unlocks look for them.
+                davcontext.ComCall(() => { fileItem.moveToFolder(davDestFolder.FolderItem); MoveLocksToNewPath(); }); // ROAM doesn't care about PROPFIND response after moving the file.
             });
         }
 
@@ -616,6 +631,7 @@ namespace ROAM_WebDAV_Outlook
                         fileLocks[itemUrlLower] = new List<LockInfo>();
                     }
                     fileLocks[itemUrlLower].Add(lockInfo);
+                    if (requestedTimeOut.HasValue) { lockExpirations[lockInfo.Token] = DateTime.UtcNow + requestedTimeOut.Value; }
 
                 }
 
@@ -636,6 +652,7 @@ namespace ROAM_WebDAV_Outlook
                         {
                             // Omitting the requested timeout makes the lock effectively unlimited.
                             lockInfo.TimeOut = requestedTimeOut.GetValueOrDefault(TimeSpan.MaxValue);
+                            if (requestedTimeOut.HasValue) { lockExpirations[token] = DateTime.UtcNow + requestedTimeOut.Value; } else { lockExpirations.Remove(token); }
                             return new RefreshLockResult(lockInfo.Level, lockInfo.IsDeep, lockInfo.TimeOut.Value, lockInfo.Owner);
                         }
                     }
@@ -659,6 +676,7 @@ namespace ROAM_WebDAV_Outlook
                             // Removing from the shared list mutates the collection being iterated,
                             // which is why the loop breaks right after.
                             fileLocks[itemUrlLower].Remove(lockInfo);
+                            lockExpirations.Remove(lockToken);
 
                             try
                             {
@@ -697,6 +715,24 @@ namespace ROAM_WebDAV_Outlook
                 }
             });
 
+        }
+
+        /// <summary>
+        /// After a rename or move, keys this file's locks under its new path.
+        /// </summary>
+        private void MoveLocksToNewPath()
+        {
+            lock (fileLocks)
+            {
+                string oldUrlLower = itemUrlLower;
+                itemUrlLower = Path.ToLower();
+                List<LockInfo> locks;
+                if (fileLocks.TryGetValue(oldUrlLower, out locks))
+                {
+                    fileLocks.Remove(oldUrlLower);
+                    fileLocks[itemUrlLower] = locks;
+                }
+            }
         }
 
         private void RemoveAllLocksForPath(string itemUrlLower)

@@ -402,11 +402,12 @@ namespace ROAM_WebDAV_Outlook
                 // started.
                 workerThreadIds.Add(Thread.CurrentThread.ManagedThreadId);
             }
+            HttpListenerContext context = null;
             try
             {
                 HttpListener listener = (HttpListener)result.AsyncState;
                 // Call EndGetContext to complete the asynchronous operation.
-                HttpListenerContext context = listener.EndGetContext(result);
+                context = listener.EndGetContext(result);
 
                 // OSXFIX: For some unkown reason we some MKCOL and PUT requests coming
                 //         with an extra / on the end of the filename.
@@ -422,11 +423,17 @@ namespace ROAM_WebDAV_Outlook
 
                 // Perform requested action.
                 engine.Run(ctx);
-
-                CloseResponse(context);
+            }
+            catch (Exception ex)
+            {
+                // A request that fails is answered 500 where the answer has not started; an
+                // exception left on this pool thread would end the process.
+                _logger.LogError("Failed to process request", ex);
+                try { context.Response.StatusCode = 500; } catch { }
             }
             finally
             {
+                if (context != null) { CloseResponse(context); }
                 // We remove our thread id prior to any outbound exit codepaths
                 lock (workerThreadIds)
                 {

@@ -180,6 +180,13 @@ namespace ROAM_WebDAV_Outlook.Tests
                 Server.GetHandler.ProcessRequest(request.Context, request.Item("/read/a.txt?download"));
                 Assert.Contains("Content-Disposition: attachment;", request.Answer());
             }
+            using (var request = new Request("GET", "/read/a.txt"))
+            {
+                // The stream gives fewer bytes than asked for at its end.
+                var output = new MemoryStream();
+                ((IFile)request.Item("/read/a.txt")).Read(output, 3, 10);
+                Assert.Equal("lo", Encoding.UTF8.GetString(output.ToArray()));
+            }
         }
 
         [Fact]
@@ -375,6 +382,29 @@ namespace ROAM_WebDAV_Outlook.Tests
                 var folder = (ILock)request.Item("/lock/");
                 Assert.NotNull(folder.Lock(LockLevel.Exclusive, false, null, "me").Token);
                 Assert.Empty(folder.GetActiveLocks());
+
+                // A lock past its timeout ends, and the file is written without a token.
+                file.Lock(LockLevel.Exclusive, false, TimeSpan.FromMilliseconds(1), "me");
+                Thread.Sleep(20);
+                ((IFile)file).Write(Body("b"), "text/plain", 0, 1);
+                Assert.Equal("b", File.ReadAllText(Server.OnDisk("lock/a.txt")));
+            }
+
+            // The lock follows its file through a rename and a move, and the unlock there ends it.
+            Directory.CreateDirectory(Server.OnDisk("lock/to"));
+            string moved;
+            using (var request = new Request("LOCK", "/lock/a.txt"))
+            {
+                moved = ((ILock)request.Item("/lock/a.txt")).Lock(LockLevel.Exclusive, false, null, "me").Token;
+            }
+            using (var request = new Request("MOVE", "/lock/a.txt", "If: (<opaquelocktoken:" + moved + ">)"))
+            {
+                request.Item("/lock/a.txt").MoveTo((IItemCollection)request.Item("/lock/"), "b.txt", Multistatus);
+                request.Item("/lock/b.txt").MoveTo((IItemCollection)request.Item("/lock/to/"), "b.txt", Multistatus);
+                var file = (ILock)request.Item("/lock/to/b.txt");
+                Assert.Equal(moved, file.GetActiveLocks().Single().Token);
+                file.Unlock(moved);
+                Assert.Empty(file.GetActiveLocks());
             }
         }
 
