@@ -744,6 +744,7 @@ namespace ROAM_WebDAV_Outlook
                 {
                     // The list is emptied but the key is kept, so an empty entry stays in the
                     // dictionary.
+                    fileLocks[itemUrlLower].ForEach(l => lockExpirations.Remove(l.Token));
                     fileLocks[itemUrlLower].Clear();
                 }
             }
