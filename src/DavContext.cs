@@ -68,8 +68,7 @@ namespace ROAM_WebDAV_Outlook
             }
 
             // otherwise its a general exception
-            var Wrapped = new DavException(msg, (Exception)(ex));
-            return Wrapped;
+            return new DavException(msg, ex);
         }
 
         // cache of path to items for shortcuts ignoring case

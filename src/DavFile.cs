@@ -139,7 +139,7 @@ namespace ROAM_WebDAV_Outlook
                 if (istream == null) { return; }
                 // The stream is positioned once at startIndex, and the loop then reads up to count
                 // bytes forward from there, ending early at the end of the stream.
-                istream.Seek(startIndex, (int)System.IO.SeekOrigin.Begin, new System.IntPtr(0));
+                istream.Seek(startIndex, (int)System.IO.SeekOrigin.Begin, IntPtr.Zero);
 
                 // chunks of 10 MB
                 const int chunk_size = 10 * 1024 * 1024;
@@ -163,7 +163,7 @@ namespace ROAM_WebDAV_Outlook
                     }
                 }
             }
-            catch (System.Net.HttpListenerException ex) { ex.ToString(); }
+            catch (System.Net.HttpListenerException) { }
             // Released like every other provider object: only a COM stream is released.
             finally { DavContext.ReleaseComObject(ref istream); Marshal.FreeHGlobal(readCount); }
         }
@@ -279,13 +279,13 @@ namespace ROAM_WebDAV_Outlook
                 {
                     // The read size matches the 40 KB buffer. Each chunk is flushed so the edit
                     // file holds the bytes as they arrive.
-                    while ((bytesRead = content.Read(buffer, 0, 40 * 1024)) > 0)
+                    while ((bytesRead = content.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         outStream.Write(buffer, 0, bytesRead);
                         outStream.Flush();
                     }
                 }
-                catch (System.Net.HttpListenerException ex) { ex.ToString(); return false; }
+                catch (System.Net.HttpListenerException) { return false; }
             }
 
             return true;
@@ -659,7 +659,7 @@ namespace ROAM_WebDAV_Outlook
                 }
 
                 //The server can return the 412 (Precondition Failed) error-response if the lock identified by the lock-token in the If header has timed-out or was removed by another principal.
-                throw new DavException("RefreshLock - inconsistent locks", (Exception)new InvalidOperationException());
+                throw new DavException("RefreshLock - inconsistent locks", new InvalidOperationException());
             });
         }
 

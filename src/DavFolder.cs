@@ -210,7 +210,7 @@ namespace ROAM_WebDAV_Outlook
                         }
                     });
 
-                    var path = davcontext.ComCall<String>(() =>
+                    davcontext.ComCall<String>(() =>
                     {
                         return Program.ContentProvider.combineUrlPathSegments(Path, name);
                     });
@@ -335,7 +335,7 @@ namespace ROAM_WebDAV_Outlook
 
                 // Same parent means the request is a rename. The comparison is ordinal and
                 // case-sensitive, so a parent that differs only in case is treated as a move.
-                if ((destPath == parent))
+                if (destPath == parent)
                 {
                     //renaming
                     davcontext.ComCall(() =>
