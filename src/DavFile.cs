@@ -448,15 +448,15 @@ namespace ROAM_WebDAV_Outlook
 
                 // Example: "/docs/a/b.txt/" trims to "docs/a/b.txt", giving parent "docs/a" and
                 // name "b.txt". A path with no slash has parent "" and is its own name.
-                string pathLower = this.Path.Trim(' ', '/');
-                int li = pathLower.LastIndexOf('/');
-                // this destParent is the cleaned up one 
-                string destParent = "";
-                string sourceName = pathLower;
+                string trimmedPath = this.Path.Trim(' ', '/');
+                int li = trimmedPath.LastIndexOf('/');
+                // this sourceParent is the cleaned up one 
+                string sourceParent = "";
+                string sourceName = trimmedPath;
                 if (li != -1)
                 {
-                    destParent = pathLower.Substring(0, li);
-                    sourceName = pathLower.Substring(li+1);
+                    sourceParent = trimmedPath.Substring(0, li);
+                    sourceName = trimmedPath.Substring(li+1);
                 }
 
                 // get parent directory of the source or ""
@@ -465,8 +465,8 @@ namespace ROAM_WebDAV_Outlook
                 // Decoded so it can be compared with destName, which is compared
                 // case-insensitively further down.
                 string sourceNameWide = EncodeUtil.DecodeUrlPart(sourceName);
-                // only replace me if the destparent is slightly mis-cased and then comparison logic fails as a result
-                if (destPathWide.Trim('/', ' ') == EncodeUtil.DecodeUrlPart(destParent))
+                // only replace me if sourceParent is slightly mis-cased and then comparison logic fails as a result
+                if (destPathWide.Trim('/', ' ') == EncodeUtil.DecodeUrlPart(sourceParent))
                 { 
                     // rename
                     // this is the problem, is it? http://www.webdav.org/specs/rfc4918.html#rfc.section.9.9.5 ?

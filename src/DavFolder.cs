@@ -59,24 +59,24 @@ namespace ROAM_WebDAV_Outlook
                 davcontext.ComCall(() => folderItem.resetChildFolders());
                 while ( true )
                 {
-                    ROAMContentLib.ILSFolderItem ILSFolder = davcontext.ComCall<ROAMContentLib.ILSFolderItem>(()=>
+                    ROAMContentLib.ILSFolderItem childFolder = davcontext.ComCall<ROAMContentLib.ILSFolderItem>(()=>
                     {
                         return folderItem.getNextChildFolder();
                     });
-                    if (ILSFolder == null)
+                    if (childFolder == null)
                         break;
-                    list.Add(new DavFolder(davcontext, ILSFolder));
+                    list.Add(new DavFolder(davcontext, childFolder));
                 }
                 davcontext.ComCall(() => folderItem.resetChildItems());
                 while ( true )
                 {
-                    ROAMContentLib.ILSFileItem ILSFile = davcontext.ComCall<ROAMContentLib.ILSFileItem>(()=>
+                    ROAMContentLib.ILSFileItem childFile = davcontext.ComCall<ROAMContentLib.ILSFileItem>(()=>
                     {
                         return folderItem.getNextChildItem();
                     });
-                    if (ILSFile == null)
+                    if (childFile == null)
                         break;
-                    list.Add(new DavFile(davcontext, ILSFile));
+                    list.Add(new DavFile(davcontext, childFile));
                 }
 
                 return list;

@@ -456,9 +456,9 @@ namespace ROAM_WebDAV_Outlook
 
         private static void CheckConfigErrors()
         {
-            String lspfx =
+            String listenerPrefix =
                             System.Configuration.ConfigurationManager.AppSettings["ListenerPrefix"];
-            if (String.IsNullOrEmpty(lspfx))
+            if (String.IsNullOrEmpty(listenerPrefix))
             {
                 throw new Exception("ListenerPrefix section is missing or invalid!");
             }
